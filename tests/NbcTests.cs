@@ -125,11 +125,11 @@ namespace nbc.Tests
             var apps = Stress("FurMark", "PRIME95");
             try
             {
-                nbc.WaitFor(() => nbc.Entries("PowerBiosServerLog").Contains("w_arg121^16777217"));
+                nbc.WaitFor(() => nbc.Gpu.Length >= 2 && nbc.Entries("PowerBiosServerLog").Contains("w_arg121^16777217"));
                 Assert.Equal(new[] { "Lock_Frequency 0 1250", "Lock_Frequency_MEM 0 0" }, nbc.Gpu);
             }
             finally { End(apps); }
-            nbc.WaitFor(() => nbc.Entries("PowerBiosServerLog").Contains("w_arg121^124004402"));
+            nbc.WaitFor(() => nbc.Gpu.Length >= 4 && nbc.Entries("PowerBiosServerLog").Contains("w_arg121^124004402"));
             Assert.Equal(new[] { "Lock_Frequency 0 1250", "Lock_Frequency_MEM 0 0", "Lock_Frequency 0 0", "Lock_Frequency_MEM 0 0" }, nbc.Gpu);
             Assert.Single(nbc.Entries("PowerBiosServerLog"), "w_arg121^16777217");
             Assert.False(nbc.Process.HasExited);
