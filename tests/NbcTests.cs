@@ -98,6 +98,7 @@ namespace nbc.Tests
                 app.Kill();
                 app.WaitForExit();
             }
+            Directory.Delete(Path.GetDirectoryName(apps[0].StartInfo.FileName)!, true);
         }
 
         [Fact]
