@@ -427,7 +427,7 @@ namespace nbc
             get
             {
 
-                String get_string = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Status", "0").ToString();
+                String get_string = Convert.ToString(Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Status", "0"));
                 if (get_string == "")
                     get_string = "0";
                 return Convert.ToInt16(get_string);
