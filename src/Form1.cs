@@ -276,7 +276,6 @@ namespace nbc
                 inLog.WriteEntry("w_arg121^" + String.Format("{0}", 0x1000001));
                 return;
                 }
-            iGpuFanPwm = FanSpeed;
             // FanSpeed values other than 0, 2, 3 and 4 send no fan command at all.
             if (FanSpeed == 0)
             {
@@ -318,7 +317,6 @@ namespace nbc
 
             for (int i = 0; i < processes.Length; i++)
             {
-                Process process = processes[i];
                 // One matching process is enough, so the loop returns on its first element.
                 return 1;
             }
