@@ -291,7 +291,7 @@ namespace nbc
                 // 50 gives 127.5, then 128, and the OR with 0x0E000000 makes 234881152.
                 iGpuFanPwm = (int)Math.Round(255 * (GPUFanOffset / 100.0), 0);
                 iGpuFanPwm = iGpuFanPwm | 234881024;
-                inLog.WriteEntry("w_arg121^" + (iGpuFanPwm).ToString());
+                inLog.WriteEntry("w_arg121^" + iGpuFanPwm.ToString());
                 
             }
             else if (FanSpeed == 3)
@@ -302,7 +302,7 @@ namespace nbc
                 // result is 124004402.
                 iGpuFanPwm = (FanFullSpeed << 16) + (FanStop << 8) + FanStart;
                 iGpuFanPwm = iGpuFanPwm | 117440512;//TurnOnOff fan(bit26), FanControlMode(bit 25), FanIdx(bit24)
-                inLog.WriteEntry("w_arg121^" + (iGpuFanPwm).ToString());
+                inLog.WriteEntry("w_arg121^" + iGpuFanPwm.ToString());
             }
             else if (FanSpeed == 4)
             {
@@ -336,7 +336,7 @@ namespace nbc
             // bits 0-2. For example, FurMark and AIDA64 running give 5, which is logged as
             // 385875973 (0x17000005).
             appstatus |= 0x17000000;
-            inLog.WriteEntry("w_arg121^" + (appstatus).ToString());
+            inLog.WriteEntry("w_arg121^" + appstatus.ToString());
             if ((appstatus & 0x01) == 1)
                 AP_FurMark = true; else AP_FurMark = false;
             if (((appstatus >> 1) & 0x01) == 1)
